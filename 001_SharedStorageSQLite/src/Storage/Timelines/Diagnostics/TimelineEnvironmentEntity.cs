@@ -1,0 +1,10 @@
+using Oblatix.ManicTime.Shared.SystemInformation;
+
+namespace Shared.Storage.Timelines.Diagnostics
+{
+    public class TimelineEnvironmentEntity
+    {
+        public SystemEnvironment Environment { get; set; }
+        public string Timestamp { get; set; }
+    }
+}
