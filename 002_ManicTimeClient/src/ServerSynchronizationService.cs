@@ -57,7 +57,7 @@ namespace ManicTime.Client
                 using (await _lock.LockAsync(serverKey, CancellationToken.None).ConfigureAwait(false))
                 {
                     var direction = server.ServerType == Synchronization.SettingsServerType.ExchangeUpwards
-                        ? TimelineSynchronizationDirection.Upstream
+                        ? TimelineSynchronizationDirection.LocalToRemote
                         : TimelineSynchronizationDirection.Downstream;
                     foreach (var serverTimeline in server.Timelines)
                     {
@@ -81,8 +81,8 @@ namespace ManicTime.Client
                                     localSynchronization,
                                     handler,
                                     direction,
-                                    maxChangesPerSynchronization: 1000,
-                                    allowCopyToEmptyUnmappedTimelines: false,
+                                    maxBatchSize: 1000,
+                                    enableRemoteLocking: false,
                                     maxChangeIdFilterProvider: _maxChangeIdFilterProvider,
                                     cancellationToken: CancellationToken.None)
                                 .ContinueWith(async t =>

@@ -7,8 +7,6 @@ using ManicTime.Client.Storage.Synchronization;
 using ManicTime.Client.Synchronization;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Shared.Storage.Timelines.Exceptions;
-using Oblatix.ManicTime.Shared.Extensions;
 using ManicTime.Storage;
 
 namespace ManicTime.Client

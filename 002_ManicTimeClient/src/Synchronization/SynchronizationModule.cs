@@ -1,5 +1,6 @@
 using Autofac;
 using ManicTime.Client.Storage.Synchronization;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace ManicTime.Client.Synchronization
 {
@@ -23,6 +24,8 @@ namespace ManicTime.Client.Synchronization
             builder.RegisterType<WebRemoteTimelineSynchronizationDatabase>().As<IRemoteTimelineSynchronizationDatabase>();
 
             builder.RegisterType<TimelineMasterAndReplicaChanger>().SingleInstance();
+            builder.RegisterType<TimelineMasterAndReplicaChangeService>().As<IStartupService>().SingleInstance();
+            builder.RegisterType<ServerSynchronizationStartupService>().As<IStartupService>().SingleInstance();
         }
     }
 }

@@ -10,7 +10,7 @@ namespace ManicTime.Client.Synchronization
     {
         public TimelineSynchronizationStatusChanged(SettingsServerTimeline timeline,
                                                     TimelineStatusChangeType changeType,
-                                                    Exception exception)
+                                                    Exception exception = null)
         {
             Timeline = timeline;
             ChangeType = changeType;

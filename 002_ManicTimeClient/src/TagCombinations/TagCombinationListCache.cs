@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Shared.Collections;
 using Shared.Storage.Caching;
 
 namespace ManicTime.Client.TagCombinations

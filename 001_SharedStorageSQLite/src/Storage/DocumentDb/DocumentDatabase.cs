@@ -84,8 +84,8 @@ namespace Shared.Storage.DocumentDb
 
         private Task<T> WriteAsync<T>(DocumentConfiguration<T> configuration, T document, string id, string sql, CancellationToken cancellationToken)
         {
-            var previous = configuration.GetTimestamp(document);
-            var timestamp = configuration.NextTimestamp(previous);
+            var previous = configuration.GetTimestamp?.Invoke(document);
+            var timestamp = configuration.NextTimestamp?.Invoke(previous);
             return ExecuteAsync(async command =>
             {
                 command.CommandText = sql;

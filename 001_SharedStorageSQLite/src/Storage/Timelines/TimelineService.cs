@@ -102,7 +102,7 @@ namespace Shared.Storage.Timelines
             var privateChanges = timeline.PrivateChangeLog.Changes;
             var prepared = ContinuePublicLog(timeline, privateChanges.Take(maxChangeCount));
             var updated = timeline.Copy();
-            updated.PrivateChangeLog = new ChangeLog(prepared.Concat(privateChanges.Skip(maxChangeCount)).ToArray(),
+            updated.PrivateChangeLog = new ChangeLog(prepared.Concat(privateChanges.Skip(prepared.Length)).ToArray(),
                 timeline.PrivateChangeLog.LastGarbageCollectedChangeId);
             return new TimelineChanges(await _documentDatabase.UpdateAsync(updated, cancellationToken).ConfigureAwait(false), prepared);
         }

@@ -67,7 +67,7 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 
         private async Task DoSynchronizeAsync(CancellationToken cancellationToken)
         {
-            using (Profiler.Task("TagCombinationListSynchronizationService.Synchronize"))
+            using (Profiler.NewTask("TagCombinationListSynchronizationService.Synchronize"))
             {
                 // Yields before any work, so SynchronizeAsync returns and assigns
                 // _synchronizationTask before the continuation can run and clear it.

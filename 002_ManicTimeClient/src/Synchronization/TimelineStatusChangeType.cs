@@ -1,0 +1,9 @@
+namespace ManicTime.Client.Synchronization
+{
+    public enum TimelineStatusChangeType
+    {
+        Started,
+        Completed,
+        ErrorOccured
+    }
+}
