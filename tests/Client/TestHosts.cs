@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Autofac;
 using ManicTime.Client;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Server;
 using Tests.Storage;
@@ -54,7 +55,7 @@ namespace Tests.Client
 
         private TestBackEnd(string settings)
         {
-            SettingsPath = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetTempFileName())), "backend-tests", Guid.NewGuid().ToString("N"), "settings.json");
+            SettingsPath = Path.Combine(Path.GetDirectoryName(new SqliteConnectionStringBuilder(ConnectionString).DataSource), "settings.json");
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
             File.WriteAllText(SettingsPath, settings);
         }

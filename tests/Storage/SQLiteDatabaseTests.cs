@@ -28,6 +28,17 @@ namespace Tests.Storage
             return connectionString;
         }
 
+        private static object Scalar(string connectionString, string sql)
+        {
+            using (var connection = new SQLiteDatabaseProvider().CreateConnection(connectionString))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = sql;
+                return command.ExecuteScalar();
+            }
+        }
+
         [Fact]
         public async Task UpdaterCreatesTheDatabaseThatTheProviderOpens()
         {
@@ -41,13 +52,7 @@ namespace Tests.Storage
             Assert.True(File.Exists(copyPath));
             Assert.Equal(copyPath, provider.GetDatabasePath(provider.GetConnectionStringWithNewPath(connectionString, copyPath)));
 
-            using (var connection = provider.CreateConnection(connectionString))
-            {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = "SELECT COUNT(*) FROM Documents";
-                Assert.Equal(0L, command.ExecuteScalar());
-            }
+            Assert.Equal(0L, Scalar(connectionString, "SELECT COUNT(*) FROM Documents"));
         }
 
         [Fact]
@@ -59,13 +64,7 @@ namespace Tests.Storage
             await new SQLiteDatabaseUpdateProviderFactory(new TempFileHandler(), provider, provider)
                 .Create(connectionString).UpdateDatabaseAsync(CancellationToken.None);
 
-            using (var connection = provider.CreateConnection(connectionString))
-            {
-                connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText = "PRAGMA user_version";
-                Assert.Equal(1L, command.ExecuteScalar());
-            }
+            Assert.Equal(1L, Scalar(connectionString, "PRAGMA user_version"));
         }
 
         [Fact]
