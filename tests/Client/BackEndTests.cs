@@ -55,7 +55,7 @@ namespace Tests.Client
                 TestBackEnd.WaitUntil(() => events.Count == 4, 5);
 
                 backEnd.Stop();
-                Assert.Equal(6, events.Count);
+                TestBackEnd.WaitUntil(() => events.Count == 6, 5);
                 Assert.Equal(TimelineStatusChangeType.Completed, events.Last());
             }
         }

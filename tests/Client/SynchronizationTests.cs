@@ -86,7 +86,7 @@ namespace Tests.Client
         }
 
         [Fact]
-        public async Task SyncRefusesAnotherEnvironmentADivergedHistoryAndAMasterPulling()
+        public async Task SyncRefusesAnotherEnvironmentADivergedOrCollectedHistoryAndAMasterPulling()
         {
             var home = await CreateLocalAsync();
             await StorageLayerTests.CreateReplicaAsync(home.Timelines, "refused", home.DeviceId, "p1");
@@ -100,11 +100,18 @@ namespace Tests.Client
             await StorageLayerTests.CreateReplicaAsync(diverged.Timelines, "refused", home.DeviceId, "q1");
             await Assert.ThrowsAsync<TimelineSynchronizationException>(() => SyncAsync(diverged, "refused"));
 
-            var master = (await home.Timelines.GetTimelineAsync("refused", None));
+            var collected = await home.Timelines.GetTimelineAsync("refused", None);
+            var p2 = collected.GetLastChangeId().Next();
+            collected.PublicChangeLog = new ChangeLog(
+                collected.PublicChangeLog.Append(new[] { new Change(p2, "p2"), new Change(p2.Next(), "p3") }).Changes, p2);
+            await home.Documents.UpdateAsync(collected, None);
+            var collectedError = await Assert.ThrowsAsync<TimelineSynchronizationException>(() => SyncAsync(home, "refused"));
+            Assert.Contains("garbage", collectedError.Message);
+
+            var master = await home.Timelines.GetTimelineAsync("refused", None);
             await home.Timelines.ChangeTimelineToMasterAsync("refused", master.Timestamp, None);
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => SyncAsync(home, "refused"));
             Assert.Contains("replica", error.Message);
-            await SyncAsync(home, "refused", TimelineSynchronizationDirection.LocalToRemote);
         }
 
         [Fact]

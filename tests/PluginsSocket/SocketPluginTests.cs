@@ -64,6 +64,9 @@ namespace Tests.PluginsSocket
                         continue;
                     }
 
+                    // The socket library fails a message that arrives while the server is still
+                    // opening the session, so the message follows the opening as a browser's would.
+                    Thread.Sleep(300);
                     socket.Send(message);
                     SpinWait.SpinUntil(() => DocumentSocketServer.DocumentCache.ContainsKey(processName.ToLower()), TimeSpan.FromSeconds(5));
                     return;
