@@ -87,7 +87,7 @@ namespace ManicTime.Client
             builder.RegisterType<ServerTagCombinationListSynchronizationScheduler>().SingleInstance();
             builder.RegisterType<TagCombinationListCacheStartupService>().As<IStartupService>().SingleInstance();
             builder.RegisterType<ServerTagCombinationListSynchronizationSchedulerStartupService>().As<IStartupService>().SingleInstance();
-            var tagCombinationListSaved = RegisterSubject<TagCombinationListSaved>(builder);
+            RegisterSubject<TagCombinationListSaved>(builder);
             var cacheUpdated = RegisterSubject<CachedValueUpdated<int, TagCombinationList>>(builder);
             var tagCombinationSyncStatus = RegisterSubject<ServerTagCombinationListSynchronizationStatusChanged>(builder);
             var container = builder.Build();
