@@ -17,7 +17,7 @@ namespace Shared.Storage.Timelines.ChangeLogs
         [JsonIgnore]
         public ChangeRange CommitedRange => Changes.Length == 0
             ? null
-            : new ChangeRange(Changes[0].ChangeId, Changes[Changes.Length - 1].ChangeId);
+            : new ChangeRange(Changes[Changes.Length - 1].ChangeId);
 
         public ChangeLog(Change[] changes, RandomSequence lastGarbageCollectedChangeId)
         {

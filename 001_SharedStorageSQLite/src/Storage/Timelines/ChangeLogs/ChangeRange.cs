@@ -4,12 +4,10 @@ namespace Shared.Storage.Timelines.ChangeLogs
 {
     public class ChangeRange
     {
-        public RandomSequence From { get; }
         public RandomSequence To { get; }
 
-        public ChangeRange(RandomSequence from, RandomSequence to)
+        public ChangeRange(RandomSequence to)
         {
-            From = from;
             To = to;
         }
     }
