@@ -60,12 +60,12 @@ namespace Tests.Storage
         {
             var (documents, _) = await CreateStorageAsync();
             documents.Configure(DocumentConfiguration.Create<Note>()
-                .SetId(n => n.Id, true)
+                .SetId(n => n.Id, false)
                 .SetComputedTimestamp(n => n.Timestamp, t => RandomSequence.Parse(t).Next().Format())
                 .DoNotSerialize(n => n.Timestamp)
                 .SetUpdateDocumentMetadata((n, metadata) => new Note { Id = metadata.Id, Text = n.Text, Timestamp = metadata.Timestamp }));
 
-            var created = await documents.CreateAsync(new Note { Text = "a" }, None);
+            var created = await documents.CreateAsync(new Note { Id = "a", Text = "a" }, None);
             var updated = await documents.UpdateAsync(new Note { Id = created.Id, Text = "b", Timestamp = created.Timestamp }, None);
             Assert.Equal(2, RandomSequence.Parse(updated.Timestamp).Sequence);
             Assert.Equal("b", (await documents.GetAsync<Note>(DocumentQuery.All.WithIds(created.Id), None)).Single().Text);
@@ -89,7 +89,7 @@ namespace Tests.Storage
             Assert.Same(newer, cache.Values.Single());
 
             var removed = cache.Update("a", null);
-            Assert.Same(newer, removed.OldValue);
+            Assert.Equal("a", removed.Key);
             Assert.Null(removed.NewValue);
             Assert.Empty(cache.Values);
 

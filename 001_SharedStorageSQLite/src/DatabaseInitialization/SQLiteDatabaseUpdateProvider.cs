@@ -27,7 +27,6 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
                 PRIMARY KEY (DocumentType, Id))"
         };
 
-        private readonly SQLiteDatabaseUpdateProviderFactory _factory;
         private readonly TempFileHandler _tempFileHandler;
         private readonly ISQLiteDatabaseProvider _provider;
         private readonly SQLiteDatabaseProvider _databaseProvider;
@@ -36,7 +35,6 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
         public SQLiteDatabaseUpdateProvider(SQLiteDatabaseUpdateProviderFactory factory, TempFileHandler tempFileHandler,
             ISQLiteDatabaseProvider provider, SQLiteDatabaseProvider databaseProvider, string connectionString)
         {
-            _factory = factory;
             _tempFileHandler = tempFileHandler;
             _provider = provider;
             _databaseProvider = databaseProvider;

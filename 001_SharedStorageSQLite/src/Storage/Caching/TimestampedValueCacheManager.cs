@@ -87,7 +87,7 @@ namespace Shared.Storage.Caching
                 _values[key] = value;
             }
 
-            return new CachedValueUpdated<TKey, TValue>(key, current, value);
+            return new CachedValueUpdated<TKey, TValue>(key, value);
         }
     }
 }

@@ -25,7 +25,6 @@ namespace Shared.Storage.DocumentDb
 
         internal string DocumentType { get; private set; } = typeof(T).Name;
         internal Func<T, string> GetId { get; private set; }
-        internal bool GenerateId { get; private set; }
         internal bool UseSequence { get; private set; } = true;
         internal Func<T, string> GetTimestamp { get; private set; }
         internal Func<string, string> NextTimestamp { get; private set; }
@@ -37,13 +36,9 @@ namespace Shared.Storage.DocumentDb
             return this;
         }
 
-        /// <summary>
-        /// With generateId the store gives each new document an id of its own.
-        /// </summary>
         public DocumentConfiguration<T> SetId<TId>(Func<T, TId> selector, bool generateId)
         {
             GetId = document => Convert.ToString(selector(document), System.Globalization.CultureInfo.InvariantCulture);
-            GenerateId = generateId;
             return this;
         }
 

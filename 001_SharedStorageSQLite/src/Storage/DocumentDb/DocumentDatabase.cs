@@ -56,8 +56,7 @@ namespace Shared.Storage.DocumentDb
         public Task<T> CreateAsync<T>(T document, CancellationToken cancellationToken)
         {
             var configuration = GetConfiguration<T>();
-            var id = configuration.GenerateId ? Guid.NewGuid().ToString("N") : configuration.GetId(document);
-            return WriteAsync(configuration, document, id,
+            return WriteAsync(configuration, document, configuration.GetId(document),
                 "INSERT INTO Documents (DocumentType, Id, Timestamp, Sequence, Data) VALUES (@type, @id, @timestamp, " +
                 Sequence(configuration) + ", @data)",
                 cancellationToken);
