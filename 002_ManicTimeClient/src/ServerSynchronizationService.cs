@@ -68,50 +68,60 @@ namespace ManicTime.Client
                         // duplicate run starts.
                         if (_updatingTimelines.TryAdd(serverTimelineUniqueKey, true))
                         {
-                            _statusChangedSubject.OnNext(new Synchronization.TimelineSynchronizationStatusChanged(
-                                serverTimeline, Synchronization.TimelineStatusChangeType.Started));
-                            var localSynchronization = _timelineSynchronizationFactory.CreateLocal(serverTimeline);
-                            var remoteSynchronization = _timelineSynchronizationFactory.CreateRemote(server, serverTimeline);
-                            var handler = _timelineSynchronizationFactory.CreateHandler(server, serverTimeline);
-                            // Not awaited: the lock covers only starting the runs, and completion
-                            // is handled in the continuation.
-                            _timelineSynchronizationService
-                                .SynchronizeAsync(
-                                    remoteSynchronization,
-                                    localSynchronization,
-                                    handler,
-                                    direction,
-                                    maxBatchSize: 1000,
-                                    enableRemoteLocking: false,
-                                    maxChangeIdFilterProvider: _maxChangeIdFilterProvider,
-                                    cancellationToken: CancellationToken.None)
-                                .ContinueWith(async t =>
-                                {
-                                    try
+                            try
+                            {
+                                _statusChangedSubject.OnNext(new Synchronization.TimelineSynchronizationStatusChanged(
+                                    serverTimeline, Synchronization.TimelineStatusChangeType.Started));
+                                var localSynchronization = _timelineSynchronizationFactory.CreateLocal(serverTimeline);
+                                var remoteSynchronization = _timelineSynchronizationFactory.CreateRemote(server, serverTimeline);
+                                var handler = _timelineSynchronizationFactory.CreateHandler(server, serverTimeline);
+                                // Not awaited: the lock covers only starting the runs, and completion
+                                // is handled in the continuation.
+                                _timelineSynchronizationService
+                                    .SynchronizeAsync(
+                                        remoteSynchronization,
+                                        localSynchronization,
+                                        handler,
+                                        direction,
+                                        maxBatchSize: 1000,
+                                        enableRemoteLocking: false,
+                                        maxChangeIdFilterProvider: _maxChangeIdFilterProvider,
+                                        cancellationToken: CancellationToken.None)
+                                    .ContinueWith(async t =>
                                     {
-                                        if (t.Exception == null)
+                                        try
                                         {
-                                            _statusChangedSubject.OnNext(new Synchronization.TimelineSynchronizationStatusChanged(
-                                                serverTimeline, Synchronization.TimelineStatusChangeType.Completed, t.Exception));
-                                        }
-                                        else
-                                        {
-                                            ApplicationLog.WriteError(t.Exception);
-                                            _statusChangedSubject.OnNext(new Synchronization.TimelineSynchronizationStatusChanged(
-                                                serverTimeline, Synchronization.TimelineStatusChangeType.ErrorOccured, t.Exception));
-                                        }
+                                            if (t.Exception == null)
+                                            {
+                                                _statusChangedSubject.OnNext(new Synchronization.TimelineSynchronizationStatusChanged(
+                                                    serverTimeline, Synchronization.TimelineStatusChangeType.Completed, t.Exception));
+                                            }
+                                            else
+                                            {
+                                                ApplicationLog.WriteError(t.Exception);
+                                                _statusChangedSubject.OnNext(new Synchronization.TimelineSynchronizationStatusChanged(
+                                                    serverTimeline, Synchronization.TimelineStatusChangeType.ErrorOccured, t.Exception));
+                                            }
 
-                                        // The entry is removed under the server lock so it cannot
-                                        // race with a new start for the same server.
-                                        using (await _lock.LockAsync(serverKey, CancellationToken.None))
-                                        {
-                                            _updatingTimelines.TryRemove(serverTimelineUniqueKey, out bool _);
+                                            // The entry is removed under the server lock so it cannot
+                                            // race with a new start for the same server.
+                                            using (await _lock.LockAsync(serverKey, CancellationToken.None))
+                                            {
+                                                _updatingTimelines.TryRemove(serverTimelineUniqueKey, out bool _);
+                                            }
                                         }
-                                    }
-                                    catch (OperationCanceledException)
-                                    {
-                                    }
-                                }).Forget();
+                                        catch (OperationCanceledException)
+                                        {
+                                        }
+                                    }).Forget();
+                            }
+                            catch
+                            {
+                                // A run that fails to start frees its entry, so later syncs of the pair
+                                // still start.
+                                _updatingTimelines.TryRemove(serverTimelineUniqueKey, out bool _);
+                                throw;
+                            }
                         }
                     }
                 }

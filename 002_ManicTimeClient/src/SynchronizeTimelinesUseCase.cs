@@ -248,7 +248,7 @@ namespace ManicTime.Client
 
                         if (!IsGarbageCollectedChangeIdValid(
                             states.Local.LastPublicChangeId,
-                            states.Remote.LastGarbageCollectedChangeId))
+                            newRemoteState.LastGarbageCollectedChangeId))
                         {
                             throw new TimelineSynchronizationException(
                                 "Remote last garbage collected change ID has moved beyond last local public change ID.");
@@ -305,7 +305,7 @@ namespace ManicTime.Client
 
                     if (!IsGarbageCollectedChangeIdValid(
                         states.Remote.LastPublicChangeId,
-                        states.Local.LastGarbageCollectedChangeId))
+                        remoteState.LastGarbageCollectedChangeId))
                     {
                         throw new TimelineSynchronizationException(
                             "Local last garbage collected change ID has moved beyond last remote public change ID.");

@@ -15,6 +15,7 @@ using Oblatix.ManicTime.Shared.DeviceInformation;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.Diagnostics;
 using Tests.Storage;
 using Xunit;
@@ -55,11 +56,76 @@ namespace Tests.Client
             };
         }
 
-        private Task SyncAsync(Local local, string key, TimelineSynchronizationDirection direction = TimelineSynchronizationDirection.Downstream)
+        private Task SyncAsync(Local local, string key, TimelineSynchronizationDirection direction = TimelineSynchronizationDirection.Downstream,
+            IRemoteTimelineSynchronizationDatabase remote = null, ITimelineSynchronizationStateHandler handler = null)
         {
-            return new TimelineSynchronizationService().SynchronizeAsync(_remote, local.Database,
-                new TimelineSynchronizationStateHandler(new SettingsServerTimeline { TimelineKey = key }, local.Device),
+            return new TimelineSynchronizationService().SynchronizeAsync(remote ?? _remote, local.Database,
+                handler ?? new TimelineSynchronizationStateHandler(new SettingsServerTimeline { TimelineKey = key }, local.Device),
                 direction, 100, false, null, None);
+        }
+
+        /// <summary>
+        /// The server as it is when it collects its history up to its last change while the new
+        /// changes are fetched.
+        /// </summary>
+        private class CollectingRemote : IRemoteTimelineSynchronizationDatabase
+        {
+            private readonly IRemoteTimelineSynchronizationDatabase _remote;
+
+            public CollectingRemote(IRemoteTimelineSynchronizationDatabase remote)
+            {
+                _remote = remote;
+            }
+
+            public Task<TimelineSynchronizationState> GetTimelineStateAsync(string timelineKey, CancellationToken cancellationToken)
+            {
+                return _remote.GetTimelineStateAsync(timelineKey, cancellationToken);
+            }
+
+            public async Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId,
+                int maxChangeCount, CancellationToken cancellationToken)
+            {
+                var fetched = await _remote.GetNewPublicChangesAsync(timelineKey, afterChangeId, maxChangeCount, cancellationToken);
+                var s = fetched.TimelineSynchronizationState;
+                return new TimelineSynchroniationChanges(new TimelineSynchronizationState(s.TimelineKey, s.TimelineName, s.HomeEnvironment,
+                    s.SchemaType, s.LastPublicChangeId, s.PrivateChangesExist, s.LastPublicChangeId, s.IsMaster), fetched.Changes);
+            }
+
+            public Task<TimelineSynchronizationState> AddPublicChangesAsync(string timelineKey, ChangeLogSchemaType schemaType,
+                string homeEnvironmentId, RandomSequence expectedLastChangeId, Change[] changes, string lockKey, CancellationToken cancellationToken)
+            {
+                throw new NotSupportedException();
+            }
+
+            public Task UnlockPublicIfLockedAsync(string timelineKey, string lockKey, CancellationToken cancellationToken)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// States read earlier, handed to the sync as if they were read now.
+        /// </summary>
+        private class StatesReadBefore : ITimelineSynchronizationStateHandler
+        {
+            private readonly TimelineSynchronizationStates _states;
+
+            public StatesReadBefore(TimelineSynchronizationStates states)
+            {
+                _states = states;
+            }
+
+            public Task<TimelineSynchronizationStates> InitializeStatesAsync(ILocalTimelineSynchronizationDatabase local,
+                IRemoteTimelineSynchronizationDatabase remote, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(_states);
+            }
+
+            public Task<bool> HandleSynchronizationExceptionAsync(Exception exception, ILocalTimelineSynchronizationDatabase local,
+                IRemoteTimelineSynchronizationDatabase remote, TimelineSynchronizationStates states, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(false);
+            }
         }
 
         [Fact]
@@ -115,6 +181,44 @@ namespace Tests.Client
         }
 
         [Fact]
+        public async Task SyncRefusesAHistoryCollectedWhileItsChangesAreRead()
+        {
+            var home = await CreateLocalAsync();
+            async Task<RandomSequence> AppendTwoChangesAsync(string key)
+            {
+                var timeline = await home.Timelines.GetTimelineAsync(key, None);
+                var next = timeline.GetLastChangeId().Next();
+                timeline.PublicChangeLog = timeline.PublicChangeLog.Append(new[] { new Change(next, "p2"), new Change(next.Next(), "p3") });
+                await home.Documents.UpdateAsync(timeline, None);
+                return next.Next();
+            }
+
+            await StorageLayerTests.CreateReplicaAsync(home.Timelines, "collecting", home.DeviceId, "p1");
+            await SyncAsync(home, "collecting");
+            var behind = await CreateLocalAsync();
+            await SyncAsync(behind, "collecting");
+            await AppendTwoChangesAsync("collecting");
+            await SyncAsync(home, "collecting");
+            var pullError = await Assert.ThrowsAsync<TimelineSynchronizationException>(
+                () => SyncAsync(behind, "collecting", remote: new CollectingRemote(_remote)));
+            Assert.Contains("Remote last garbage", pullError.Message);
+            Assert.Single((await behind.Timelines.GetTimelineAsync("collecting", None)).PublicChangeLog.Changes);
+
+            await StorageLayerTests.CreateReplicaAsync(home.Timelines, "pushing", home.DeviceId, "p1");
+            await SyncAsync(home, "pushing");
+            var last = await AppendTwoChangesAsync("pushing");
+            var statesBefore = await new TimelineSynchronizationStateHandler(new SettingsServerTimeline { TimelineKey = "pushing" }, home.Device)
+                .InitializeStatesAsync(home.Database, _remote, None);
+            var collected = await home.Timelines.GetTimelineAsync("pushing", None);
+            collected.PublicChangeLog = new ChangeLog(collected.PublicChangeLog.Changes, last);
+            await home.Documents.UpdateAsync(collected, None);
+            var pushError = await Assert.ThrowsAsync<TimelineSynchronizationException>(
+                () => SyncAsync(home, "pushing", handler: new StatesReadBefore(statesBefore)));
+            Assert.Contains("Local last garbage", pushError.Message);
+            Assert.Single((await _remote.GetNewPublicChangesAsync("pushing", null, 10, None)).Changes);
+        }
+
+        [Fact]
         public async Task ServerSyncReportsEachTimeline()
         {
             var home = await CreateLocalAsync();
@@ -138,6 +242,11 @@ namespace Tests.Client
                 TestBackEnd.WaitUntil(() => events.Count == 4);
                 Assert.Equal(new[] { "reported Started", "reported ErrorOccured HttpRequestException" }, events.Skip(2));
             }
+
+            var failingToStart = new ServerSynchronizationService(
+                new TimelineSynchronizationFactory(() => throw new InvalidOperationException(), s => _remote, null), new TimelineSynchronizationService());
+            await failingToStart.SynchronizeAsync(new SettingsServer { Id = "c", Url = _server.Url, Timelines = new[] { new SettingsServerTimeline() } });
+            await failingToStart.WaitForSynchronizationToCompleteAsync(new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
         }
 
         [Fact]

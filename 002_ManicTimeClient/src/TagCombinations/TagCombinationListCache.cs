@@ -16,6 +16,7 @@ namespace ManicTime.Client.TagCombinations
         private readonly TimestampedValueCacheManager<int, TagCombinationList> _cacheManager;
         private readonly object _syncRoot = new object();
         private readonly IDisposable _tagCombinationListSavedSubscription;
+        private Task _lastNotification = Task.CompletedTask;
 
         public TagCombinationList[] TagCombinationLists => _cacheManager.Values;
 
@@ -94,11 +95,12 @@ namespace ManicTime.Client.TagCombinations
 
         /// <summary>
         /// Notifications are sent on the thread pool so subscribers never run while the lock is
-        /// held.
+        /// held, one after the other in the order of the updates.
         /// </summary>
         private void OnCachedUpdated(CachedValueUpdated<int, TagCombinationList> value)
         {
-            Task.Run(() => _tagCombinationListCacheUpdatedObserver.OnNext(value));
+            _lastNotification = _lastNotification.ContinueWith(
+                _ => _tagCombinationListCacheUpdatedObserver.OnNext(value), TaskScheduler.Default);
         }
     }
 }
