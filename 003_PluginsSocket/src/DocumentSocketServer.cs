@@ -1,6 +1,7 @@
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Timers;
 using System.Net.Sockets;
@@ -16,7 +17,7 @@ namespace Plugins.Socket
         private int _startPort = 42870;
 
 
-        public static Dictionary<string, BrowserMessageContainer> DocumentCache
+        public static ConcurrentDictionary<string, BrowserMessageContainer> DocumentCache
         {
             get;
             private set;
@@ -24,7 +25,7 @@ namespace Plugins.Socket
 
         public DocumentSocketServer()
         {
-            DocumentCache = new Dictionary<string, BrowserMessageContainer>();
+            DocumentCache = new ConcurrentDictionary<string, BrowserMessageContainer>();
 
             var timer = new Timer()
             {

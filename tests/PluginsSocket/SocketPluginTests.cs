@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Finkit.ManicTime.Shared.DocumentTracking;
 using Finkit.ManicTime.Shared.Plugins;
@@ -45,6 +46,26 @@ namespace Tests.PluginsSocket
         {
             Assert.Null(_plugin.Get<IDocumentRetreiver>().GetDocument(new ApplicationInfo { ProcessName = "notepad" }));
             Assert.Equal(ApplicationStatus.Ok, Status("notepad"));
+        }
+
+        [Fact]
+        public void PagesFromTwoBrowsersAtOnceAreAllKeptWhileTheHostAsks()
+        {
+            // Each browser's socket stores its pages on a thread of its own, as OnMessage does.
+            var browsers = new[] { "one", "two" }.Select(browser => new Thread(() =>
+            {
+                for (var i = 0; i < 100000; i++)
+                {
+                    DocumentSocketServer.DocumentCache[browser + i] = new BrowserMessageContainer(new BrowserMessage { Url = "https://example.org/" });
+                }
+            })).ToArray();
+            Array.ForEach(browsers, browser => browser.Start());
+            while (browsers.Any(browser => browser.IsAlive))
+            {
+                Status("one0");
+            }
+
+            Assert.Equal(100000, Enumerable.Range(0, 100000).Count(i => DocumentSocketServer.GetDocument("two" + i) != null));
         }
 
         private ApplicationStatus? Status(string processName)
