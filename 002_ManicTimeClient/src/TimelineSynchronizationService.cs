@@ -287,7 +287,7 @@ namespace ManicTime.Client
                             "Local last garbage collected change ID has moved beyond last remote public change ID.");
                     }
 
-                    var kv = await local
+                    var localChanges = await local
                         .GetNewPublicChangesAsync(
                             states.Remote.TimelineKey,
                             states.Remote.LastPublicChangeId,
@@ -295,17 +295,17 @@ namespace ManicTime.Client
                             cancellationToken)
                         .ConfigureAwait(false);
 
-                    if (kv == null)
+                    if (localChanges == null)
                     {
                         throw new TimelineSynchronizationException(
                             "Remote last change ID not present in local public changes.");
                     }
 
-                    var remoteState = kv.TimelineSynchronizationState;
+                    var localState = localChanges.TimelineSynchronizationState;
 
                     if (!IsGarbageCollectedChangeIdValid(
                         states.Remote.LastPublicChangeId,
-                        remoteState.LastGarbageCollectedChangeId))
+                        localState.LastGarbageCollectedChangeId))
                     {
                         throw new TimelineSynchronizationException(
                             "Local last garbage collected change ID has moved beyond last remote public change ID.");
@@ -313,25 +313,25 @@ namespace ManicTime.Client
 
                     // Same locking rule as for private changes: a full batch locks the remote for
                     // the following batches.
-                    if (enableRemoteLocking && kv.Changes.Length == maxBatchSize)
+                    if (enableRemoteLocking && localChanges.Changes.Length == maxBatchSize)
                     {
                         remoteLockKey = remoteLockKey ?? Guid.NewGuid().ToString();
                     }
 
-                    var newRemoteState2 = await remote
+                    var remoteState = await remote
                         .AddPublicChangesAsync(
                             states.Local.TimelineKey,
                             states.Local.SchemaType,
                             states.Remote.HomeEnvironment.EnvironmentId,
                             states.Remote.LastPublicChangeId,
-                            kv.Changes,
+                            localChanges.Changes,
                             remoteLockKey,
                             cancellationToken)
                         .ConfigureAwait(false);
 
                     // The local state comes from the read, since pushing public changes does not
                     // alter the local log.
-                    states = new TimelineSynchronizationStates(remoteState, newRemoteState2);
+                    states = new TimelineSynchronizationStates(localState, remoteState);
                 }
 
                 throw new TimelineSynchronizationException(
@@ -381,13 +381,13 @@ namespace ManicTime.Client
         /// </summary>
         private bool IsGarbageCollectedChangeIdValid(
             RandomSequence targetLastChangeId,
-            RandomSequence sourceLastLocalGarbageCollectedChangeId)
+            RandomSequence sourceLastGarbageCollectedChangeId)
         {
             return
                 targetLastChangeId == null ||
-                sourceLastLocalGarbageCollectedChangeId == null ||
-                Equals(sourceLastLocalGarbageCollectedChangeId, targetLastChangeId) ||
-                sourceLastLocalGarbageCollectedChangeId.Sequence < targetLastChangeId.Sequence;
+                sourceLastGarbageCollectedChangeId == null ||
+                Equals(sourceLastGarbageCollectedChangeId, targetLastChangeId) ||
+                sourceLastGarbageCollectedChangeId.Sequence < targetLastChangeId.Sequence;
         }
     }
 
