@@ -16,7 +16,6 @@ namespace ManicTime.Client.Synchronization
                                                    ServerSynchronizationService serverSynchronizationService,
                                                    GlobalAppSettings appSettings)
         {
-            _appSettings = appSettings;
             _serverSynchronizationScheduler = serverSynchronizationScheduler;
             _serverSynchronizationService = serverSynchronizationService;
             _appSettings = appSettings;
