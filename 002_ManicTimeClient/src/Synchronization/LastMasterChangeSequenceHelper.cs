@@ -12,7 +12,7 @@ namespace ManicTime.Client.Synchronization
     {
         private const string LastMasterChangeSequencePropertyName = "lastMasterChangeSequence";
 
-        public static int? GetLastMasterChangeSequence(this Shared.Storage.Timelines.Timeline timeline)
+        public static int? GetLastMasterChangeSequence(this Timeline timeline)
         {
             // Only replicas, which have a private change log, carry this property; calling this on
             // a master throws.
@@ -23,10 +23,10 @@ namespace ManicTime.Client.Synchronization
 
             var value = timeline.Properties.GetValueOrDefault(LastMasterChangeSequencePropertyName)?.Value;
             // Int32.Parse throws if the stored text is not a valid integer.
-            return value == null ? null : (int?)Int32.Parse(value);
+            return value == null ? null : Int32.Parse(value);
         }
 
-        public static Shared.Storage.Timelines.Timeline UpdateLastMasterChangeSequence(this Shared.Storage.Timelines.Timeline timeline, int? sequence)
+        public static Timeline UpdateLastMasterChangeSequence(this Timeline timeline, int? sequence)
         {
             if (timeline.PrivateChangeLog == null)
             {
